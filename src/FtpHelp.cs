@@ -21,7 +21,7 @@ namespace PCSetup
         }
         private List<string> modules;
         //Ftp 服务器
-        public string ftpServerIP = "203.0.113.10";
+        public string ftpServerIP = Properties.Settings.Default.FtpServerIP;
         //Ftp 服务器用户
         public string ftpUserName = "<FTP_USER>";
         //FTP 服务器密码
