@@ -281,7 +281,7 @@ namespace PCSetup
                             count = ftpStream.Read(buffer, 0, intLen);
 
                             Current += count;
-                            DownLoadStep(FilePath, Current, fileSize);
+                            DownLoadStep(FilePath, Current - 1, fileSize);
                             while (count > 0)
                             {
                                 stream.Write(buffer, 0, count);
