@@ -1,0 +1,172 @@
+using System;
+using System.Configuration;
+using System.Diagnostics;
+using System.IO;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using NUnit.Framework;
+
+namespace PCSetup.Tests
+{
+    /// <summary>
+    /// Starts PCSetup from its own Program.Main on the test thread, while a script
+    /// drives its window from another thread as a user would.
+    /// </summary>
+    public class ProgramRun
+    {
+        public static readonly string Bin = Path.GetDirectoryName(typeof(frmPcSetup).Assembly.Location);
+        public static readonly string Stubs = Path.GetFullPath(Path.Combine(Bin, "../../stubs"));
+        const BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;
+
+        public frmPcSetup Form;
+
+        public static void Run(Action<ProgramRun> script)
+        {
+            // Mono's settings provider reads no configuration file in NUnit's test domain:
+            // the test points FtpServerIP at this machine, as stubs/run does in PCSetup.exe.config.
+            Assembly program = typeof(frmPcSetup).Assembly;
+            SettingsBase settings = (SettingsBase)program.GetType("PCSetup.Properties.Settings").GetProperty("Default").GetValue(null, null);
+            settings["FtpServerIP"] = "127.0.0.1";
+            PCSETUP_Table.Table.Clear();
+            Bank.Banks.Clear();
+            Feature.Features.Clear();
+            ProgramRun run = new ProgramRun();
+            Exception failure = null;
+            Thread driver = new Thread(delegate()
+            {
+                try
+                {
+                    run.Form = run.WaitFor(() => Application.OpenForms.Count > 0 ? Application.OpenForms[0] as frmPcSetup : null, 20, "the window");
+                    script(run);
+                }
+                catch (Exception e)
+                {
+                    failure = e;
+                }
+                // closes the last form shown, message boxes first, until the window is gone
+                for (int i = 0; i < 100 && run.Form != null && !run.Form.IsDisposed; i++)
+                {
+                    try
+                    {
+                        run.Form.BeginInvoke((MethodInvoker)delegate
+                        {
+                            if (Application.OpenForms.Count > 0) Application.OpenForms[Application.OpenForms.Count - 1].Close();
+                        });
+                    }
+                    catch (InvalidOperationException)
+                    {
+                        break;
+                    }
+                    Thread.Sleep(300);
+                }
+            });
+            driver.IsBackground = true;
+            driver.Start();
+            program.GetType("PCSetup.Program").GetMethod("Main", Private).Invoke(null, null);
+            driver.Join();
+            if (failure != null) throw new Exception(failure.Message, failure);
+        }
+
+        /// <summary>Polls probe on the window's thread until it gives a value.</summary>
+        public T WaitFor<T>(Func<T> probe, int seconds, string what) where T : class
+        {
+            DateTime end = DateTime.Now.AddSeconds(seconds);
+            while (DateTime.Now < end)
+            {
+                T value = Form == null ? probe() : (T)Form.Invoke(probe);
+                if (value != null) return value;
+                Thread.Sleep(100);
+            }
+            throw new TimeoutException("waited " + seconds + " s for " + what);
+        }
+
+        public T Get<T>(string field)
+        {
+            return (T)(object)Form.Invoke((Func<object>)(() => Field(Form, field)));
+        }
+
+        public static object Field(object owner, string name)
+        {
+            return owner.GetType().GetField(name, Private).GetValue(owner);
+        }
+
+        /// <summary>Waits until the named control shows text containing expected.</summary>
+        public string WaitText(string control, string expected, int seconds)
+        {
+            return WaitFor(() =>
+            {
+                string text = ((Control)Field(Form, control)).Text;
+                return text.Contains(expected) ? text : null;
+            }, seconds, control + " to show \"" + expected + "\"");
+        }
+
+        /// <summary>Waits for a message box, answers it and returns its text.</summary>
+        public string Answer(DialogResult answer, int seconds)
+        {
+            Form box = WaitFor(() =>
+            {
+                foreach (Form f in Application.OpenForms)
+                    if (f.GetType().Name == "MessageBoxForm") return f;
+                return null;
+            }, seconds, "a message box");
+            string text = (string)Form.Invoke((Func<object>)(() => Field(box, "msgbox_text")));
+            Form.BeginInvoke((MethodInvoker)(() => box.DialogResult = answer));
+            return text;
+        }
+
+        public void Click(string button)
+        {
+            Form.BeginInvoke((MethodInvoker)(() => ((Button)Field(Form, button)).PerformClick()));
+        }
+
+        /// <summary>Picks a file in the open-file dialog that the program shows.</summary>
+        public void ChooseFile(string path)
+        {
+            OpenFileDialog dialog = Get<OpenFileDialog>("opFile");
+            Form form = WaitFor(() => { Form f = (Form)Field(dialog, "form"); return f != null && f.Visible ? f : null; }, 10, "the file dialog");
+            Form.BeginInvoke((MethodInvoker)delegate
+            {
+                ((ComboBox)Field(dialog, "fileNameComboBox")).Text = path;
+                ((Button)Field(dialog, "openSaveButton")).PerformClick();
+            });
+        }
+
+        /// <summary>Starts a stand-in from stubs/ with Debian's python3.</summary>
+        public static Process StartStub(string script, string args)
+        {
+            ProcessStartInfo info = new ProcessStartInfo("/usr/bin/python3", "\"" + Path.Combine(Stubs, script) + "\" " + args);
+            info.UseShellExecute = false;
+            info.RedirectStandardOutput = true;
+            return Process.Start(info);
+        }
+
+        /// <summary>The update-server stand-in on a folder; null stops it.</summary>
+        public static Process StartFtp(string root)
+        {
+            Process ftp = StartStub("ftpserver.py", "\"" + root + "\"");
+            for (int i = 0; i < 50; i++)
+            {
+                try
+                {
+                    new TcpClient("127.0.0.1", 21).Close();
+                    return ftp;
+                }
+                catch (SocketException)
+                {
+                    Thread.Sleep(100);
+                }
+            }
+            ftp.Kill();
+            throw new Exception("the update-server stand-in did not start");
+        }
+
+        public static void Stop(Process process)
+        {
+            if (process == null) return;
+            if (!process.HasExited) process.Kill();
+            process.WaitForExit();
+        }
+    }
+}

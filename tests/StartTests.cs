@@ -1,0 +1,94 @@
+using System.Diagnostics;
+using System.Drawing;
+using System.IO;
+using System.Runtime.InteropServices;
+using System.Windows.Forms;
+using NUnit.Framework;
+
+namespace PCSetup.Tests
+{
+    [TestFixture]
+    public class StartTests
+    {
+        const string NoModule = "Check the VEPROG hardware connection and driver...";
+        string root;
+        Process ftp;
+
+        [SetUp]
+        public void FillServer()
+        {
+            root = Path.Combine(Path.GetTempPath(), "pcsetup-ftp-start");
+            if (Directory.Exists(root)) Directory.Delete(root, true);
+            Directory.CreateDirectory(Path.Combine(root, "PCSETUP"));
+            Directory.CreateDirectory(Path.Combine(root, "APPLICATION"));
+            File.WriteAllText(Path.Combine(root, "PCSETUP/table.txt"), "B2-01-00:Beep\n");
+        }
+
+        [TearDown]
+        public void StopServer()
+        {
+            ProgramRun.Stop(ftp);
+            File.Delete(Path.Combine(ProgramRun.Bin, "PCSetup.zip"));
+        }
+
+        [Test]
+        public void StartWithServerChecksAppAndScansPorts()
+        {
+            File.WriteAllText(Path.Combine(root, "APPLICATION/PCSetup1.0.0.1.zip"), "same version");
+            ftp = ProgramRun.StartFtp(root);
+            ProgramRun.Run(run =>
+            {
+                Assert.AreEqual(new Size(942, 81), run.Get<PictureBox>("pictureBox1").Image.Size);
+                Assert.IsNotNull(run.Form.Icon);
+                Assert.AreEqual("AP Version: 1.0.0.1", run.Get<Label>("lblAppVersion").Text);
+                // a warning would hold the scan back until it is answered
+                run.WaitText("lblInfo", NoModule, 30);
+            });
+            Assert.IsFalse(File.Exists(Path.Combine(ProgramRun.Bin, "PCSetup1.0.0.1.zip")));
+        }
+
+        [Test]
+        public void StartWithoutServerWarnsThenScansPorts()
+        {
+            ProgramRun.Run(run =>
+            {
+                Assert.AreEqual("Computer is not connected to the network may not be up to date", run.Answer(DialogResult.OK, 10));
+                run.WaitText("lblInfo", NoModule, 30);
+            });
+        }
+
+        [DllImport("libc")] static extern int dup(int fd);
+        [DllImport("libc")] static extern int dup2(int fd, int fd2);
+        [DllImport("libc")] static extern int close(int fd);
+        [DllImport("libc")] static extern int open(string path, int flags, int mode);
+
+        [Test]
+        public void NewerAppIsDownloadedAndHandedToTheUpdater()
+        {
+            byte[] zip = new byte[1000];
+            new System.Random(2).NextBytes(zip);
+            File.WriteAllBytes(Path.Combine(root, "APPLICATION/PCSetup1.0.0.2.zip"), zip);
+            ftp = ProgramRun.StartFtp(root);
+            // the updater writes to the process's standard output: catch it in a file
+            string log = Path.Combine(root, "updater.log");
+            int saved = dup(1), file = open(log, 577, 420);
+            dup2(file, 1);
+            close(file);
+            try
+            {
+                ProgramRun.Run(run =>
+                {
+                    run.WaitText("lblInfo", "Dowload the new app complete from ftp server...", 30);
+                    run.WaitFor(() => File.ReadAllText(log).Contains("PCSetup.zip, 1000 bytes") ? log : null, 10, "the updater");
+                });
+            }
+            finally
+            {
+                dup2(saved, 1);
+                close(saved);
+            }
+            CollectionAssert.AreEqual(zip, File.ReadAllBytes(Path.Combine(ProgramRun.Bin, "PCSetup.zip")));
+            Assert.IsFalse(File.Exists(Path.Combine(ProgramRun.Bin, "PCSetup1.0.0.2.zip")));
+        }
+    }
+}
