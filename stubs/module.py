@@ -1,0 +1,138 @@
+# Stand-in for a module and its VEPROG programmer on a serial port (not the
+# module's firmware): opens a raw pty, prints its path, and answers there as a
+# module of one KIND, keeping what is written to it for as long as it runs.
+# It answers its own protocol only and lets the others' probes pass. Each
+# thing it keeps is printed as a line: "features HEX", "firmware HEX".
+#
+#   /usr/bin/python3 stubs/module.py customer|garvato|pic [MODULE [VERSION]]
+#
+# VERSION is MAJOR.MINOR.PATCH for customer, A_B_PCSETUPVER_FW otherwise.
+import os
+import select
+import sys
+import tty
+
+
+def say(line):
+    print(line, flush=True)
+
+
+class Module:
+    def __init__(self, name, version):
+        self.name, self.version, self.data = name, version, b""
+
+    def idle(self):
+        """A second with no bytes: what was half sent is dropped."""
+        self.data = b""
+
+
+class Customer(Module):
+    """Frames 09 LEN CMD ... CS, LEN counting the bytes after 09, CS making
+    the frame's byte sum 0 (ComModule.CheckSum)."""
+
+    def __init__(self, name="CASECRS", version="1.2.3"):
+        Module.__init__(self, name, version)
+        self.features = bytes(21)
+        self.firmware = None
+
+    @staticmethod
+    def frame(cmd, body=b""):
+        f = bytes([0x09, len(body) + 3, cmd]) + body
+        return f + bytes([-sum(f) & 0xFF])
+
+    def feed(self, data):
+        self.data += data
+        reply = b""
+        while True:
+            start = self.data.find(b"\x09")
+            if start < 0 or len(self.data) < start + 2:
+                return reply
+            f = self.data[start:start + self.data[start + 1] + 1]
+            if len(f) < self.data[start + 1] + 1:
+                return reply
+            if sum(f) & 0xFF:
+                self.data = self.data[start + 1:]
+                continue
+            self.data = self.data[start + len(f):]
+            reply += self.command(f[2], f[3:-1])
+
+    def command(self, cmd, body):
+        if cmd == 0x81:
+            major, minor, patch = (int(v) for v in self.version.split("."))
+            word = major << 11 | minor << 6 | patch
+            name = self.name.encode("ascii").ljust(10, b"\0")[:10]
+            return self.frame(0x81, name + bytes([word >> 8, word & 0xFF]))
+        if cmd == 0x82:
+            return self.frame(0x82, self.features)
+        if cmd == 0x83 and len(body) == 21:
+            self.features = body
+            say("features " + body.hex().upper())
+            return b""
+        if cmd == 0x8C and body == b"\x55":
+            self.firmware = b""
+            return self.frame(0x8C)
+        if cmd == 0x3A and self.firmware is not None and len(body) == 128:
+            self.firmware += body
+            return self.frame(0x3A)
+        return b""
+
+    def idle(self):
+        Module.idle(self)
+        if self.firmware:
+            say("firmware " + self.firmware.hex().upper())
+        self.firmware = None
+
+
+class Garvato(Module):
+    """AT commands, one a line."""
+
+    def __init__(self, name="PTM100", version="1_0_1_100"):
+        Module.__init__(self, name, version)
+
+    def feed(self, data):
+        self.data += data
+        reply = b""
+        while b"\r\n" in self.data:
+            line, self.data = self.data.split(b"\r\n", 1)
+            at = line.find(b"AT+")
+            if at >= 0:
+                reply += self.command(line[at + 3:].decode("ascii", "replace"))
+        return reply
+
+    def command(self, command):
+        if command == "VER?":
+            return ("VER=%s_%s\r\n" % (self.name, self.version)).encode("ascii")
+        return b""
+
+
+class Pic(Module):
+    """Two-byte commands BA xx."""
+
+    def __init__(self, name="PROPLME", version="1_0_1_100"):
+        Module.__init__(self, name, version)
+
+    def feed(self, data):
+        self.data += data
+        reply = b""
+        while b"\xba\xb3" in self.data:
+            self.data = self.data.split(b"\xba\xb3", 1)[1]
+            reply += ("FW:%s_%s " % (self.name, self.version)).encode("ascii")
+        return reply
+
+
+def main():
+    kinds = {"customer": Customer, "garvato": Garvato, "pic": Pic}
+    module = kinds[sys.argv[1]](*sys.argv[2:])
+    master, slave = os.openpty()
+    tty.setraw(slave)
+    say(os.ttyname(slave))
+    while True:
+        if not select.select([master], [], [], 1.0)[0]:
+            module.idle()
+            continue
+        reply = module.feed(os.read(master, 4096))
+        if reply:
+            os.write(master, reply)
+
+
+main()
