@@ -1,8 +1,6 @@
 using System;
 using System.Configuration;
-using System.Diagnostics;
 using System.IO;
-using System.Net.Sockets;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
@@ -17,7 +15,6 @@ namespace PCSetup.Tests
     public class ProgramRun
     {
         public static readonly string Bin = Path.GetDirectoryName(typeof(frmPcSetup).Assembly.Location);
-        public static readonly string Stubs = Path.GetFullPath(Path.Combine(Bin, "../../stubs"));
         const BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;
 
         public frmPcSetup Form;
@@ -45,7 +42,9 @@ namespace PCSetup.Tests
                 {
                     failure = e;
                 }
-                // closes the last form shown, message boxes first, until the window is gone
+                // closes the last form shown, dialogs first, until the window is gone; a dialog just
+                // answered is given time to leave its loop: closed under it, Mono's main loop would not end
+                Thread.Sleep(500);
                 for (int i = 0; i < 100 && run.Form != null && !run.Form.IsDisposed; i++)
                 {
                     try
@@ -79,7 +78,8 @@ namespace PCSetup.Tests
                 if (value != null) return value;
                 Thread.Sleep(100);
             }
-            throw new TimeoutException("waited " + seconds + " s for " + what);
+            string info = Form == null ? "" : ", lblInfo: " + Form.Invoke((Func<object>)(() => ((Control)Field(Form, "lblInfo")).Text));
+            throw new TimeoutException("waited " + seconds + " s for " + what + info);
         }
 
         public T Get<T>(string field)
@@ -89,7 +89,9 @@ namespace PCSetup.Tests
 
         public static object Field(object owner, string name)
         {
-            return owner.GetType().GetField(name, Private).GetValue(owner);
+            Type type = owner.GetType();
+            while (type.GetField(name, Private) == null) type = type.BaseType;
+            return type.GetField(name, Private).GetValue(owner);
         }
 
         /// <summary>Waits until the named control shows text containing expected.</summary>
@@ -133,40 +135,28 @@ namespace PCSetup.Tests
             });
         }
 
-        /// <summary>Starts a stand-in from stubs/ with Debian's python3.</summary>
-        public static Process StartStub(string script, string args)
+        /// <summary>Tags of the checked options, as "B2-01=00 B2-02=04 ..."</summary>
+        public string Checked()
         {
-            ProcessStartInfo info = new ProcessStartInfo("/usr/bin/python3", "\"" + Path.Combine(Stubs, script) + "\" " + args);
-            info.UseShellExecute = false;
-            info.RedirectStandardOutput = true;
-            return Process.Start(info);
-        }
-
-        /// <summary>The update-server stand-in on a folder; null stops it.</summary>
-        public static Process StartFtp(string root)
-        {
-            Process ftp = StartStub("ftpserver.py", "\"" + root + "\"");
-            for (int i = 0; i < 50; i++)
+            return (string)Form.Invoke((Func<object>)delegate
             {
-                try
-                {
-                    new TcpClient("127.0.0.1", 21).Close();
-                    return ftp;
-                }
-                catch (SocketException)
-                {
-                    Thread.Sleep(100);
-                }
-            }
-            ftp.Kill();
-            throw new Exception("the update-server stand-in did not start");
+                string text = "";
+                foreach (TabPage page in Get<TabControl>("tabPcsetup").TabPages)
+                    foreach (Control group in page.Controls)
+                        foreach (Control option in group.Controls)
+                            if (((RadioButton)option).Checked) text += page.Name + group.Name.Replace("gp", "-") + "=" + option.Tag + " ";
+                return text.Trim();
+            });
         }
 
-        public static void Stop(Process process)
+        /// <summary>Checks the option with that tag, as a click on it does.</summary>
+        public void Check(string bank, string item, string tag)
         {
-            if (process == null) return;
-            if (!process.HasExited) process.Kill();
-            process.WaitForExit();
+            Form.BeginInvoke((MethodInvoker)delegate
+            {
+                foreach (Control option in Get<TabControl>("tabPcsetup").TabPages[bank].Controls["gp" + item].Controls)
+                    if (option.Tag.ToString() == tag) ((RadioButton)option).Checked = true;
+            });
         }
     }
 }

@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using System.Runtime.InteropServices;
@@ -10,32 +9,27 @@ namespace PCSetup.Tests
     [TestFixture]
     public class StartTests
     {
-        const string NoModule = "Check the VEPROG hardware connection and driver...";
-        string root;
-        Process ftp;
+        public const string NoModule = "Check the VEPROG hardware connection and driver...";
+        UpdateServer server;
 
         [SetUp]
         public void FillServer()
         {
-            root = Path.Combine(Path.GetTempPath(), "pcsetup-ftp-start");
-            if (Directory.Exists(root)) Directory.Delete(root, true);
-            Directory.CreateDirectory(Path.Combine(root, "PCSETUP"));
-            Directory.CreateDirectory(Path.Combine(root, "APPLICATION"));
-            File.WriteAllText(Path.Combine(root, "PCSETUP/table.txt"), "B2-01-00:Beep\n");
+            server = new UpdateServer();
         }
 
         [TearDown]
         public void StopServer()
         {
-            ProgramRun.Stop(ftp);
+            server.Dispose();
             File.Delete(Path.Combine(ProgramRun.Bin, "PCSetup.zip"));
         }
 
         [Test]
         public void StartWithServerChecksAppAndScansPorts()
         {
-            File.WriteAllText(Path.Combine(root, "APPLICATION/PCSetup1.0.0.1.zip"), "same version");
-            ftp = ProgramRun.StartFtp(root);
+            server.Add("APPLICATION/PCSetup1.0.0.1.zip", new byte[100]);
+            server.Start();
             ProgramRun.Run(run =>
             {
                 Assert.AreEqual(new Size(942, 81), run.Get<PictureBox>("pictureBox1").Image.Size);
@@ -65,12 +59,13 @@ namespace PCSetup.Tests
         [Test]
         public void NewerAppIsDownloadedAndHandedToTheUpdater()
         {
+            // smaller than one read of the download, which once made it complete twice
             byte[] zip = new byte[1000];
             new System.Random(2).NextBytes(zip);
-            File.WriteAllBytes(Path.Combine(root, "APPLICATION/PCSetup1.0.0.2.zip"), zip);
-            ftp = ProgramRun.StartFtp(root);
+            server.Add("APPLICATION/PCSetup1.0.0.2.zip", zip);
+            server.Start();
             // the updater writes to the process's standard output: catch it in a file
-            string log = Path.Combine(root, "updater.log");
+            string log = Path.Combine(server.Root, "updater.log");
             int saved = dup(1), file = open(log, 577, 420);
             dup2(file, 1);
             close(file);
