@@ -2,7 +2,8 @@
 # module's firmware): opens a raw pty, prints its path, and answers there as a
 # module of one KIND, keeping what is written to it for as long as it runs.
 # It answers its own protocol only and lets the others' probes pass. Each
-# thing it keeps is printed as a line: "features HEX", "firmware HEX".
+# thing it keeps is printed as a line: "features HEX", "bank B*I=V",
+# "firmware HEX".
 #
 #   /usr/bin/python3 stubs/module.py customer|garvato|pic [MODULE [VERSION]]
 #
@@ -11,6 +12,11 @@ import os
 import select
 import sys
 import tty
+
+
+# Quiet this long, a module in its bootloader runs again. A little over a
+# second: the Garvato programmer waits a second between handshake and records.
+IDLE = 1.5
 
 
 def say(line):
@@ -22,7 +28,7 @@ class Module:
         self.name, self.version, self.data = name, version, b""
 
     def idle(self):
-        """A second with no bytes: what was half sent is dropped."""
+        """Quiet for IDLE seconds: what was half sent is dropped."""
         self.data = b""
 
 
@@ -84,13 +90,22 @@ class Customer(Module):
 
 
 class Garvato(Module):
-    """AT commands, one a line."""
+    """AT commands, one a line; bursts of 55 start the bootloader, which takes
+    records of a 2-byte big-endian length and that many bytes."""
 
     def __init__(self, name="PTM100", version="1_0_1_100"):
         Module.__init__(self, name, version)
+        self.banks = {}
+        self.firmware = None
 
     def feed(self, data):
         self.data += data
+        if self.firmware is None and b"\x55" * 8 in self.data:
+            self.firmware = b""
+            self.data = b""
+            return b"\x55" * 8
+        if self.firmware is not None:
+            return self.record()
         reply = b""
         while b"\r\n" in self.data:
             line, self.data = self.data.split(b"\r\n", 1)
@@ -102,7 +117,32 @@ class Garvato(Module):
     def command(self, command):
         if command == "VER?":
             return ("VER=%s_%s\r\n" % (self.name, self.version)).encode("ascii")
+        if command.startswith("BANK") and command.endswith("?"):
+            item = command[4:-1]
+            return ("BANK%s=%s\r\n" % (item, self.banks.get(item, "0"))).encode("ascii")
+        if command.startswith("BANK") and "=" in command:
+            item, value = command[4:].split("=", 1)
+            self.banks[item] = value
+            say("bank %s=%s" % (item, value))
+            return ("BANK%s=%s\r\n" % (item, value)).encode("ascii")
         return b""
+
+    def record(self):
+        reply = b""
+        while True:
+            self.data = self.data.lstrip(b"\x55")
+            if len(self.data) < 2 or len(self.data) < 2 + (self.data[0] << 8 | self.data[1]):
+                return reply
+            length = self.data[0] << 8 | self.data[1]
+            self.firmware += self.data[2:2 + length]
+            self.data = self.data[2 + length:]
+            reply += b"\x11"
+
+    def idle(self):
+        Module.idle(self)
+        if self.firmware:
+            say("firmware " + self.firmware.hex().upper())
+        self.firmware = None
 
 
 class Pic(Module):
@@ -127,7 +167,7 @@ def main():
     tty.setraw(slave)
     say(os.ttyname(slave))
     while True:
-        if not select.select([master], [], [], 1.0)[0]:
+        if not select.select([master], [], [], IDLE)[0]:
             module.idle()
             continue
         reply = module.feed(os.read(master, 4096))

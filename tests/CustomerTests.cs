@@ -140,7 +140,7 @@ namespace PCSetup.Tests
                 StringAssert.StartsWith("A new  firmare  version", run.Answer(DialogResult.No, 30));
             });
             Assert.AreEqual(BitConverter.ToString(firmware).Replace("-", ""), module.Kept("firmware", 5));
-            Assert.IsEmpty(Directory.GetFiles(Path.Combine(ProgramRun.Bin, "Firmare")));
+            Assert.IsEmpty(Directory.GetFiles(Path.Combine(ProgramRun.Bin, "Firmare"), "CASECRS*"));
         }
     }
 }

@@ -45,13 +45,15 @@ namespace PCSetup.Tests
                 // closes the last form shown, dialogs first, until the window is gone; a dialog just
                 // answered is given time to leave its loop: closed under it, Mono's main loop would not end
                 Thread.Sleep(500);
-                for (int i = 0; i < 100 && run.Form != null && !run.Form.IsDisposed; i++)
+                for (int i = 0; i <= 100 && run.Form != null && !run.Form.IsDisposed; i++)
                 {
+                    bool last = i == 100;
                     try
                     {
                         run.Form.BeginInvoke((MethodInvoker)delegate
                         {
-                            if (Application.OpenForms.Count > 0) Application.OpenForms[Application.OpenForms.Count - 1].Close();
+                            if (last) Application.ExitThread();
+                            else if (Application.OpenForms.Count > 0) Application.OpenForms[Application.OpenForms.Count - 1].Close();
                         });
                     }
                     catch (InvalidOperationException)

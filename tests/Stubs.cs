@@ -115,7 +115,8 @@ namespace PCSetup.Tests
 
         public override void Dispose()
         {
-            Run("umount", "/dev/ttyS0");
+            // lazily: the program may still hold the port
+            Run("umount", "-l /dev/ttyS0");
             base.Dispose();
         }
     }
