@@ -279,6 +279,7 @@ namespace PCSetup
         {
             try
             {
+                Com_DataReceived(Com, null);
                 lock (BufferString)
                 {
                     return BufferString.ToString();
@@ -363,7 +364,7 @@ namespace PCSetup
                 StreamReader stmReader = new StreamReader(FilePath.ToString());
                 text = stmReader.ReadToEnd();
                 stmReader.Close();
-                string txt = AES.AesDecrypt(text, "");
+                string txt = AES.AesDecrypt(text, AES.key);
                 txt = txt.Replace("\r\n:", "\r").Replace(":", "");
                 string[] records = txt.Split("\r".ToCharArray());
                 if (records.Length < 5)
