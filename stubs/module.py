@@ -3,11 +3,14 @@
 # module of one KIND, keeping what is written to it for as long as it runs.
 # It answers its own protocol only and lets the others' probes pass. Each
 # thing it keeps is printed as a line: "features HEX", "bank B*I=V",
-# "firmware HEX".
+# "nosale clear", "firmware HEX".
 #
 #   /usr/bin/python3 stubs/module.py customer|garvato|pic [MODULE [VERSION]]
+#   /usr/bin/python3 stubs/module.py pic MODULE VERSION set|clear
 #
-# VERSION is MAJOR.MINOR.PATCH for customer, A_B_PCSETUPVER_FW otherwise.
+# VERSION is MAJOR.MINOR.PATCH for customer, A_B_PCSETUPVER_FW otherwise; a
+# PIC module's No Sale starts set unless the last argument says clear. The
+# firmware printed is the flash from word 20h for a PIC module.
 import os
 import select
 import sys
@@ -145,19 +148,117 @@ class Garvato(Module):
         self.firmware = None
 
 
-class Pic(Module):
-    """Two-byte commands BA xx."""
+def crc16(data):
+    """CRC-16, polynomial 0x1021, initial value 0, as PCSetup's CRC class."""
+    crc = 0
+    for b in data:
+        crc ^= b << 8
+        for _ in range(8):
+            crc = (crc << 1 ^ 0x1021 if crc & 0x8000 else crc << 1) & 0xFFFF
+    return bytes([crc & 0xFF, crc >> 8])
 
-    def __init__(self, name="PROPLME", version="1_0_1_100"):
+
+class Pic(Module):
+    """Commands BA B3 (version), BA B1 (No Sale status), ONSALE (clear it); 0F
+    starts the bootloader, whose packets follow a 0F (STX) up to an unescaped
+    04, 05 escaping 04, 05 and 0F, and end in the CRC of the rest."""
+
+    CHIP = (1, 6)
+    WORDS = 0x400
+    DEVICE_ID = 0x200
+
+    def __init__(self, name="PROPLME", version="1_0_1_100", nosale="set"):
         Module.__init__(self, name, version)
+        self.nosale = nosale == "set"
+        self.flash = [0x3FFF] * self.WORDS
+        self.packet = None
+        self.escaped = self.dirty = False
 
     def feed(self, data):
         self.data += data
         reply = b""
-        while b"\xba\xb3" in self.data:
-            self.data = self.data.split(b"\xba\xb3", 1)[1]
-            reply += ("FW:%s_%s " % (self.name, self.version)).encode("ascii")
+        while self.packet is None:
+            found = [(self.data.find(p), p) for p in (b"\x0f", b"\xba\xb3", b"\xba\xb1", b"ONSALE")]
+            found = [f for f in found if f[0] >= 0]
+            if not found:
+                return reply
+            at, command = min(found)
+            self.data = self.data[at + len(command):]
+            if command == b"\xba\xb3":
+                reply += ("FW:%s_%s " % (self.name, self.version)).encode("ascii")
+            elif command == b"\xba\xb1":
+                reply += b"\xba\xb1" + (b"\x8d" if self.nosale else b"\x00")
+            elif command == b"ONSALE":
+                self.nosale = False
+                say("nosale clear")
+                reply += b"\xba\xb2"
+            else:
+                self.data = b"\x0f" + self.data
+                self.packet = bytearray()
+        for b in self.data:
+            if self.escaped:
+                self.packet.append(b)
+                self.escaped = False
+            elif b == 0x0F:
+                self.packet = bytearray()
+                reply += b"\x0f"
+            elif b == 0x05:
+                self.escaped = True
+            elif b == 0x04:
+                reply += self.command(bytes(self.packet))
+                self.packet = bytearray()
+            else:
+                self.packet.append(b)
+        self.data = b""
         return reply
+
+    @staticmethod
+    def frame(cmd, body=b""):
+        out = b"\x0f"
+        for b in bytes([cmd]) + body + crc16(bytes([cmd]) + body):
+            out += bytes([5, b]) if b in (4, 5, 0x0F) else bytes([b])
+        return out + b"\x04"
+
+    def image(self, start, end):
+        return b"".join(bytes([w & 0xFF, w >> 8]) for w in self.flash[start:end])
+
+    def command(self, packet):
+        body = packet[:-2]
+        if len(packet) < 3 or crc16(body) != packet[-2:]:
+            return b""
+        cmd = body[0]
+        if cmd == 0x00:
+            words, ident = self.WORDS, self.DEVICE_ID
+            return self.frame(0, bytes([self.CHIP[0], self.CHIP[1], 0, 0, words & 0xFF, words >> 8, 0, 0, ident & 0xFF, ident >> 8]))
+        if cmd == 0x03:
+            address = int.from_bytes(body[1:5], "little")
+            for row in range(body[5]):
+                start = address - 32 * row
+                self.flash[start:start + 32] = [0x3FFF] * 32
+            self.dirty = True
+            return self.frame(3)
+        if cmd == 0x04:
+            address = body[1] | body[2] << 8
+            data = body[6:70]
+            if self.CHIP >= (1, 6):
+                data = bytes(b ^ 0x39 for b in data)
+            self.flash[address:address + 32] = [data[i] | data[i + 1] << 8 for i in range(0, 64, 2)]
+            self.dirty = True
+            return self.frame(4)
+        if cmd == 0x02:
+            address = int.from_bytes(body[1:5], "little")
+            count = body[5] | body[6] << 8
+            return self.frame(2, b"".join(crc16(self.image(address, address + 32 * (n + 1))) for n in range(count)))
+        return b""
+
+    def idle(self):
+        Module.idle(self)
+        self.packet = None
+        self.escaped = False
+        if self.dirty:
+            end = max([a + 1 for a, w in enumerate(self.flash) if w != 0x3FFF] + [0x20])
+            say("firmware " + self.image(0x20, (end + 31) // 32 * 32).hex().upper())
+        self.dirty = False
 
 
 def main():

@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Reflection;
 using System.Text;
 using System.Windows.Forms;
 using NUnit.Framework;
@@ -122,13 +121,11 @@ namespace PCSetup.Tests
         public void NewerFirmwareIsDownloadedDecryptedAndFlashed()
         {
             byte[] firmware = Firmware();
-            Type aes = typeof(frmPcSetup).Assembly.GetType("PCSetup.AES");
-            string key = (string)aes.GetField("key").GetValue(null);
             StringBuilder ebin = new StringBuilder();
             for (int i = 0; i < firmware.Length; i += 100)
             {
                 string hex = BitConverter.ToString(firmware, i, Math.Min(100, firmware.Length - i)).Replace("-", "");
-                ebin.AppendLine((string)aes.GetMethod("AesEncrypt").Invoke(null, new object[] { hex, key }));
+                ebin.AppendLine(ProgramRun.Encrypt(hex));
             }
             server.Add("CASECRS/CASECRS_1.2.4.ebin", Encoding.ASCII.GetBytes(ebin.ToString()));
             server.Start();

@@ -84,6 +84,13 @@ namespace PCSetup.Tests
             throw new TimeoutException("waited " + seconds + " s for " + what + info);
         }
 
+        /// <summary>Text encrypted as the program's firmware files are, with AES.key.</summary>
+        public static string Encrypt(string text)
+        {
+            Type aes = typeof(frmPcSetup).Assembly.GetType("PCSetup.AES");
+            return (string)aes.GetMethod("AesEncrypt").Invoke(null, new object[] { text, aes.GetField("key").GetValue(null) });
+        }
+
         public T Get<T>(string field)
         {
             return (T)(object)Form.Invoke((Func<object>)(() => Field(Form, field)));
