@@ -29,10 +29,15 @@ def say(line):
 class Module:
     def __init__(self, name, version):
         self.name, self.version, self.data = name, version, b""
+        self.firmware = None
 
     def idle(self):
-        """Quiet for IDLE seconds: what was half sent is dropped."""
+        """Quiet for IDLE seconds: what was half sent is dropped, and a
+        module in its bootloader runs again with what it was sent."""
         self.data = b""
+        if self.firmware:
+            say("firmware " + self.firmware.hex().upper())
+        self.firmware = None
 
 
 class Customer(Module):
@@ -42,7 +47,6 @@ class Customer(Module):
     def __init__(self, name="CASECRS", version="1.2.3"):
         Module.__init__(self, name, version)
         self.features = bytes(21)
-        self.firmware = None
 
     @staticmethod
     def frame(cmd, body=b""):
@@ -85,12 +89,6 @@ class Customer(Module):
             return self.frame(0x3A)
         return b""
 
-    def idle(self):
-        Module.idle(self)
-        if self.firmware:
-            say("firmware " + self.firmware.hex().upper())
-        self.firmware = None
-
 
 class Garvato(Module):
     """AT commands, one a line; bursts of 55 start the bootloader, which takes
@@ -99,7 +97,6 @@ class Garvato(Module):
     def __init__(self, name="PTM100", version="1_0_1_100"):
         Module.__init__(self, name, version)
         self.banks = {}
-        self.firmware = None
 
     def feed(self, data):
         self.data += data
@@ -140,12 +137,6 @@ class Garvato(Module):
             self.firmware += self.data[2:2 + length]
             self.data = self.data[2 + length:]
             reply += b"\x11"
-
-    def idle(self):
-        Module.idle(self)
-        if self.firmware:
-            say("firmware " + self.firmware.hex().upper())
-        self.firmware = None
 
 
 def crc16(data):
@@ -252,13 +243,12 @@ class Pic(Module):
         return b""
 
     def idle(self):
-        Module.idle(self)
-        self.packet = None
-        self.escaped = False
         if self.dirty:
             end = max([a + 1 for a, w in enumerate(self.flash) if w != 0x3FFF] + [0x20])
-            say("firmware " + self.image(0x20, (end + 31) // 32 * 32).hex().upper())
-        self.dirty = False
+            self.firmware = self.image(0x20, (end + 31) // 32 * 32)
+        Module.idle(self)
+        self.packet = None
+        self.escaped = self.dirty = False
 
 
 def main():

@@ -7,25 +7,13 @@ using NUnit.Framework;
 namespace PCSetup.Tests
 {
     [TestFixture]
-    public class CustomerTests
+    public class CustomerTests : ModuleFixture
     {
         public const string Found = "Find the Module Please select the Module function or[Firmware Update]";
         const string Zeros = "B2-01=00 B2-02=00 B2-03=00 B3-01=00 B3-02=00";
-        UpdateServer server;
-        ModuleStub module;
 
-        [SetUp]
-        public void StartStandIns()
+        public CustomerTests() : base("customer")
         {
-            server = new UpdateServer();
-            module = new ModuleStub("customer");
-        }
-
-        [TearDown]
-        public void StopStandIns()
-        {
-            module.Dispose();
-            server.Dispose();
         }
 
         static void Detected(ProgramRun run)

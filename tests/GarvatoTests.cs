@@ -6,26 +6,26 @@ using NUnit.Framework;
 namespace PCSetup.Tests
 {
     [TestFixture]
-    public class GarvatoTests
+    public class GarvatoTests : ModuleFixture
     {
         const string Zeros = "B2-01=0 B2-02=0 B3-01=0 B3-02=0";
         static readonly string Tables = Path.Combine(ProgramRun.Bin, "CA_table");
-        UpdateServer server;
-        ModuleStub module;
+        /// <summary>The table the update-server stand-in offers for its PTM100 module.</summary>
+        static readonly string StubTable = Path.Combine(ProgramRun.Bin, "../../stubs/ftp/PCSETUP/PTM100_1.txt");
 
-        [SetUp]
-        public void StartStandIns()
+        public GarvatoTests() : base("garvato")
         {
-            DeleteTables();
-            server = new UpdateServer();
-            module = new ModuleStub("garvato");
         }
 
-        [TearDown]
-        public void StopStandIns()
+        public override void StartStandIns()
         {
-            module.Dispose();
-            server.Dispose();
+            DeleteTables();
+            base.StartStandIns();
+        }
+
+        public override void StopStandIns()
+        {
+            base.StopStandIns();
             DeleteTables();
         }
 
@@ -34,10 +34,9 @@ namespace PCSetup.Tests
             foreach (string table in Directory.GetFiles(Tables, "PTM100_*")) File.Delete(table);
         }
 
-        /// <summary>The table the update-server stand-in offers for its PTM100 module.</summary>
         void ServeTable()
         {
-            server.Add("PCSETUP/PTM100_1.txt", File.ReadAllBytes(Path.Combine(ProgramRun.Bin, "../../stubs/ftp/PCSETUP/PTM100_1.txt")));
+            server.Add("PCSETUP/PTM100_1.txt", File.ReadAllBytes(StubTable));
         }
 
         [Test]
@@ -65,7 +64,7 @@ namespace PCSetup.Tests
             {
                 Assert.AreEqual("Sorry, the corresponding app configuration item could not be found", run.Answer(DialogResult.OK, 30));
             });
-            File.Copy(Path.Combine(ProgramRun.Bin, "../../stubs/ftp/PCSETUP/PTM100_1.txt"), Path.Combine(Tables, "PTM100_0.txt"));
+            File.Copy(StubTable, Path.Combine(Tables, "PTM100_0.txt"));
             ProgramRun.Run(run =>
             {
                 run.WaitText("lblInfo", CustomerTests.Found, 60);

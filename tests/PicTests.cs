@@ -7,24 +7,12 @@ using NUnit.Framework;
 namespace PCSetup.Tests
 {
     [TestFixture]
-    public class PicTests
+    public class PicTests : ModuleFixture
     {
         const string Status = "Get No Sale Status  Complete";
-        UpdateServer server;
-        ModuleStub module;
 
-        [SetUp]
-        public void StartStandIns()
+        public PicTests() : base("pic")
         {
-            server = new UpdateServer();
-            module = new ModuleStub("pic");
-        }
-
-        [TearDown]
-        public void StopStandIns()
-        {
-            module.Dispose();
-            server.Dispose();
         }
 
         static Color NoSale(ProgramRun run)

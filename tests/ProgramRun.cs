@@ -4,7 +4,6 @@ using System.IO;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
-using NUnit.Framework;
 
 namespace PCSetup.Tests
 {
@@ -136,7 +135,7 @@ namespace PCSetup.Tests
         public void ChooseFile(string path)
         {
             OpenFileDialog dialog = Get<OpenFileDialog>("opFile");
-            Form form = WaitFor(() => { Form f = (Form)Field(dialog, "form"); return f != null && f.Visible ? f : null; }, 10, "the file dialog");
+            WaitFor(() => { Form f = (Form)Field(dialog, "form"); return f != null && f.Visible ? f : null; }, 10, "the file dialog");
             Form.BeginInvoke((MethodInvoker)delegate
             {
                 ((ComboBox)Field(dialog, "fileNameComboBox")).Text = path;

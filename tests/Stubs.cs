@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Net.Sockets;
 using System.Threading;
+using NUnit.Framework;
 
 namespace PCSetup.Tests
 {
@@ -118,6 +119,33 @@ namespace PCSetup.Tests
             // lazily: the program may still hold the port
             Run("umount", "-l /dev/ttyS0");
             base.Dispose();
+        }
+    }
+
+    /// <summary>Tests with the update server and a module stand-in of one kind.</summary>
+    public abstract class ModuleFixture
+    {
+        readonly string kind;
+        protected UpdateServer server;
+        protected ModuleStub module;
+
+        protected ModuleFixture(string kind)
+        {
+            this.kind = kind;
+        }
+
+        [SetUp]
+        public virtual void StartStandIns()
+        {
+            server = new UpdateServer();
+            module = new ModuleStub(kind);
+        }
+
+        [TearDown]
+        public virtual void StopStandIns()
+        {
+            module.Dispose();
+            server.Dispose();
         }
     }
 }
