@@ -17,6 +17,7 @@ namespace PCSetup.Tests
         const BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;
 
         public frmPcSetup Form;
+        Form answered;
 
         public static void Run(Action<ProgramRun> script)
         {
@@ -118,10 +119,11 @@ namespace PCSetup.Tests
             Form box = WaitFor(() =>
             {
                 foreach (Form f in Application.OpenForms)
-                    if (f.GetType().Name == "MessageBoxForm") return f;
+                    if (f.GetType().Name == "MessageBoxForm" && f != answered) return f;
                 return null;
             }, seconds, "a message box");
             string text = (string)Form.Invoke((Func<object>)(() => Field(box, "msgbox_text")));
+            answered = box;
             Form.BeginInvoke((MethodInvoker)(() => box.DialogResult = answer));
             return text;
         }
