@@ -131,9 +131,9 @@ class Garvato(Module):
         reply = b""
         while True:
             self.data = self.data.lstrip(b"\x55")
-            if len(self.data) < 2 or len(self.data) < 2 + (self.data[0] << 8 | self.data[1]):
+            length = int.from_bytes(self.data[:2], "big")
+            if len(self.data) < 2 or len(self.data) < 2 + length:
                 return reply
-            length = self.data[0] << 8 | self.data[1]
             self.firmware += self.data[2:2 + length]
             self.data = self.data[2 + length:]
             reply += b"\x11"
