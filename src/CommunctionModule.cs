@@ -537,7 +537,7 @@ namespace PCSetup
             {
                 byte[] receBuffer = new byte[BufferLen];
                 Com.Read(receBuffer, 0, BufferLen);
-                for (int i = 0; i < receBuffer.GetUpperBound(0); i++)
+                for (int i = 0; i <= receBuffer.GetUpperBound(0); i++)
                 {
                     s += Convert.ToString(receBuffer[i], 16).PadLeft(2, '0').ToUpper();
                 }
@@ -678,64 +678,78 @@ namespace PCSetup
         }
         private void StartBootLoad(object FileName)
         {
-            List<string> buffer = new List<string>();
-            FileStream tfsm = new FileStream(FileName.ToString(), FileMode.Open);
-            byte[] temp = new byte[128];
-            int ifsm = tfsm.Read(temp, 0, 128);
-            while (ifsm > 0)
+            try
             {
-                buffer.Add(ConverByteArrayToHexString(temp, 0, ifsm));
-                ifsm = tfsm.Read(temp, 0, 128);
-            }
-            tfsm.Close();
-            if (!ReadDevice())
-            {
-                return;
-            }
-            //初始化
-            RaiseInfoEvent("Init Communction rom flash initiation request...");
-            if (!Com.IsOpen) Com.Open();
-            byte[] sendBuffer = new byte[5];
-            sendBuffer[0] = (byte)0x09;
-            sendBuffer[1] = (byte)0x04;
-            sendBuffer[2] = (byte)0x8C;
-            sendBuffer[3] = (byte)0x55;
-            sendBuffer[4] = CheckSum(sendBuffer, 0, 4);
-            byte[] receBuffer = new byte[128];
-            bool rOK = SendData(sendBuffer, 0, 5, ref receBuffer, 4, 300);
-            if (!rOK)
-            {
-                RaiseInfoEvent("Check the VEPROG hardware connection and driver...");
-                RaiseResponseEvent("BOOTLOAD_ERROR", null, -1, 0);
-                return;
-            }
-            sendBuffer = new byte[132];
-            RaiseBootLoadStep("", 0);
-            RaiseInfoEvent("Start update fireware to device...");
-            for (int i = 0; i < buffer.Count; i++)
-            {
-                //进度
-                RaiseInfoEvent("Do not interrupt the connection during Module programming...");
-
-                temp = ConvertHexStringToByteArray(buffer[i]);
-                sendBuffer[0] = (byte)0x09;
-                sendBuffer[1] = (byte)0x83;
-                sendBuffer[2] = (byte)0x3A;
-                for (int j = 0; j < 128; j++)
+                List<string> buffer = new List<string>();
+                FileStream tfsm = new FileStream(FileName.ToString(), FileMode.Open);
+                byte[] temp = new byte[128];
+                int ifsm = tfsm.Read(temp, 0, 128);
+                while (ifsm > 0)
                 {
-                    sendBuffer[3 + j] = temp[j];
+                    buffer.Add(ConverByteArrayToHexString(temp, 0, ifsm));
+                    ifsm = tfsm.Read(temp, 0, 128);
                 }
-                sendBuffer[131] = CheckSum(sendBuffer, 0, 131);
-                rOK = SendData(sendBuffer, 0, 132, ref receBuffer, 4, 300);
-                if (!rOK)
+                tfsm.Close();
+                if (!ReadDevice())
                 {
+                    RaiseInfoEvent("Check the VEPROG hardware connection and driver...");
+                    RaiseResponseEvent("BOOTLOAD_ERROR", null, -1, 0);
                     return;
                 }
-                RaiseBootLoadStep("BootLoad", i * 100 / buffer.Count);
+                //初始化
+                RaiseInfoEvent("Init Communction rom flash initiation request...");
+                if (!Com.IsOpen) Com.Open();
+                byte[] sendBuffer = new byte[5];
+                sendBuffer[0] = (byte)0x09;
+                sendBuffer[1] = (byte)0x04;
+                sendBuffer[2] = (byte)0x8C;
+                sendBuffer[3] = (byte)0x55;
+                sendBuffer[4] = CheckSum(sendBuffer, 0, 4);
+                byte[] receBuffer = new byte[128];
+                bool rOK = SendData(sendBuffer, 0, 5, ref receBuffer, 4, 300);
+                if (!rOK)
+                {
+                    RaiseInfoEvent("Check the VEPROG hardware connection and driver...");
+                    RaiseResponseEvent("BOOTLOAD_ERROR", null, -1, 0);
+                    return;
+                }
+                sendBuffer = new byte[132];
+                RaiseBootLoadStep("", 0);
+                RaiseInfoEvent("Start update fireware to device...");
+                for (int i = 0; i < buffer.Count; i++)
+                {
+                    //进度
+                    RaiseInfoEvent("Do not interrupt the connection during Module programming...");
+
+                    temp = ConvertHexStringToByteArray(buffer[i]);
+                    sendBuffer[0] = (byte)0x09;
+                    sendBuffer[1] = (byte)0x83;
+                    sendBuffer[2] = (byte)0x3A;
+                    for (int j = 0; j < 128; j++)
+                    {
+                        sendBuffer[3 + j] = j < temp.Length ? temp[j] : (byte)0xFF;
+                    }
+                    sendBuffer[131] = CheckSum(sendBuffer, 0, 131);
+                    rOK = SendData(sendBuffer, 0, 132, ref receBuffer, 4, 300);
+                    if (!rOK)
+                    {
+                        Com.DtrEnable = false;
+                        Com.Close();
+                        RaiseInfoEvent("Boot Load error");
+                        RaiseResponseEvent("BOOTLOAD_ERROR", null, -1, 0);
+                        return;
+                    }
+                    RaiseBootLoadStep("BootLoad", i * 100 / buffer.Count);
+                }
+                Com.DtrEnable = false;
+                Com.Close();
+                RaiseBootLoadStep("BootLoad", 100);
             }
-            Com.DtrEnable = false;
-            Com.Close();
-            RaiseBootLoadStep("BootLoad", 100);
+            catch (Exception ex)
+            {
+                RaiseInfoEvent(ex.Message);
+                RaiseResponseEvent("BOOTLOAD_ERROR", null, -1, 0);
+            }
         }
     }
 }

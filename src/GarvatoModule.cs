@@ -22,62 +22,70 @@ namespace PCSetup
         }
         private void StartBootLoad(object FileName)
         {
-            string HexFile = "";
-            this.isStopBootLoad = true;
-            System.IO.StreamReader Reader=new System.IO.StreamReader(FileName.ToString(),true);
-            HexFile=Reader.ReadToEnd();
-            Reader.Close();
-            string TempHHHHHHHHHH = "";
-            string Temp333333333333333333 = "";
-            this.isStopBootLoad = false;
-            TempHHHHHHHHHH = TempHHHHHHHHHH.PadLeft(10, '5');
-            Temp333333333333333333 = Temp333333333333333333.PadLeft(10, '3');
-            #region 握手
-            byte[] TempByte = new byte[51];
-            for (int i = 0; i < TempByte.Length; i++)
+            try
             {
-                TempByte[i] = 0x55;
-            }
-
-            if (this.Com.IsOpen)
-                this.Com.Close();
-            this.Com.BaudRate = 115200;
-            this.Com.StopBits = StopBits.One;
-            Thread.Sleep(500);
-            this.Com.Open();
-            int ResendCount = 0;
-            bool isSucess = false;
-            string Temp = "";
-            this.RaiseInfoEvent("Start handshake  to device...");
-
-            DateTime startFirmWare = DateTime.Now;
-            while (!isSucess)
-            {
-                if (ResendCount > 35535)
-                    ResendCount = 1;
-                else
-                    ResendCount++;
-                this.Com.DtrEnable = false;
-                this.Com.DtrEnable = true;
-                Temp = this.RecALl(TempByte);
-                    if (Temp.IndexOf(TempHHHHHHHHHH) >= 0 || Temp.IndexOf(Temp333333333333333333) >= 0)
-                    {
-                        this.RaiseResponseEvent("", null, 0, 0);
-                        break;
-                    }
-                Thread.Sleep(20);
-                if (startFirmWare.AddMinutes(1) < DateTime.Now)
+                string HexFile = "";
+                this.isStopBootLoad = true;
+                System.IO.StreamReader Reader=new System.IO.StreamReader(FileName.ToString(),true);
+                HexFile=Reader.ReadToEnd();
+                Reader.Close();
+                string TempHHHHHHHHHH = "";
+                string Temp333333333333333333 = "";
+                this.isStopBootLoad = false;
+                TempHHHHHHHHHH = TempHHHHHHHHHH.PadLeft(10, '5');
+                Temp333333333333333333 = Temp333333333333333333.PadLeft(10, '3');
+                #region 握手
+                byte[] TempByte = new byte[51];
+                for (int i = 0; i < TempByte.Length; i++)
                 {
-                    this.RaiseInfoEvent(" Handshake errory ...");
-                    this.RaiseResponseEvent("BOOTLOAD_ERROR", null, -1, -1);
-                    return;
+                    TempByte[i] = 0x55;
                 }
-            }
 
-            this.RaiseInfoEvent(" Handshake Completed...");
-            #endregion
-            Thread.Sleep(1000);
-            SendFile(HexFile);
+                if (this.Com.IsOpen)
+                    this.Com.Close();
+                this.Com.BaudRate = 115200;
+                this.Com.StopBits = StopBits.One;
+                Thread.Sleep(500);
+                this.Com.Open();
+                int ResendCount = 0;
+                bool isSucess = false;
+                string Temp = "";
+                this.RaiseInfoEvent("Start handshake  to device...");
+
+                DateTime startFirmWare = DateTime.Now;
+                while (!isSucess)
+                {
+                    if (ResendCount > 35535)
+                        ResendCount = 1;
+                    else
+                        ResendCount++;
+                    this.Com.DtrEnable = false;
+                    this.Com.DtrEnable = true;
+                    Temp = this.RecALl(TempByte);
+                        if (Temp.IndexOf(TempHHHHHHHHHH) >= 0 || Temp.IndexOf(Temp333333333333333333) >= 0)
+                        {
+                            this.RaiseResponseEvent("", null, 0, 0);
+                            break;
+                        }
+                    Thread.Sleep(20);
+                    if (startFirmWare.AddMinutes(1) < DateTime.Now)
+                    {
+                        this.RaiseInfoEvent(" Handshake errory ...");
+                        this.RaiseResponseEvent("BOOTLOAD_ERROR", null, -1, -1);
+                        return;
+                    }
+                }
+
+                this.RaiseInfoEvent(" Handshake Completed...");
+                #endregion
+                Thread.Sleep(1000);
+                SendFile(HexFile);
+            }
+            catch (Exception e)
+            {
+                this.RaiseInfoEvent(e.Message);
+                this.RaiseResponseEvent("BOOTLOAD_ERROR", null, -1, -1);
+            }
         }
 
         public  bool isStopBootLoad
@@ -132,6 +140,7 @@ namespace PCSetup
                         }
                         else
                         {
+                            Resend++;
                         }
                     }
                 }

@@ -10,7 +10,9 @@
 #
 # VERSION is MAJOR.MINOR.PATCH for customer, A_B_PCSETUPVER_FW otherwise; a
 # PIC module's No Sale starts set unless the last argument says clear. The
-# firmware printed is the flash from word 20h for a PIC module.
+# firmware printed is the flash from word 20h for a PIC module. A customer or
+# Garvato module's flash holds FLASH bytes: a record past it is not
+# acknowledged.
 import os
 import select
 import sys
@@ -20,6 +22,7 @@ import tty
 # Quiet this long, a module in its bootloader runs again. A little over a
 # second: the Garvato programmer waits a second between handshake and records.
 IDLE = 1.5
+FLASH = 0x1000
 
 
 def say(line):
@@ -84,15 +87,16 @@ class Customer(Module):
         if cmd == 0x8C and body == b"\x55":
             self.firmware = b""
             return self.frame(0x8C)
-        if cmd == 0x3A and self.firmware is not None and len(body) == 128:
+        if cmd == 0x3A and self.firmware is not None and len(body) == 128 and len(self.firmware) < FLASH:
             self.firmware += body
             return self.frame(0x3A)
         return b""
 
 
 class Garvato(Module):
-    """AT commands, one a line; bursts of 55 start the bootloader, which takes
-    records of a 2-byte big-endian length and that many bytes."""
+    """AT commands, one a line; bursts of 55 start the bootloader, which
+    answers five 55s and takes records of a 2-byte big-endian length and that
+    many bytes."""
 
     def __init__(self, name="PTM100", version="1_0_1_100"):
         Module.__init__(self, name, version)
@@ -103,7 +107,7 @@ class Garvato(Module):
         if self.firmware is None and b"\x55" * 8 in self.data:
             self.firmware = b""
             self.data = b""
-            return b"\x55" * 8
+            return b"\x55" * 5
         if self.firmware is not None:
             return self.record()
         reply = b""
@@ -134,9 +138,10 @@ class Garvato(Module):
             length = int.from_bytes(self.data[:2], "big")
             if len(self.data) < 2 or len(self.data) < 2 + length:
                 return reply
-            self.firmware += self.data[2:2 + length]
-            self.data = self.data[2 + length:]
-            reply += b"\x11"
+            record, self.data = self.data[2:2 + length], self.data[2 + length:]
+            if len(self.firmware) + length <= FLASH:
+                self.firmware += record
+                reply += b"\x11"
 
 
 def crc16(data):

@@ -74,11 +74,17 @@ namespace PCSetup.Tests
             });
         }
 
-        static byte[] Firmware()
+        /// <summary>Three records and a short one, which goes filled with FF.</summary>
+        static byte[] Firmware(int seed)
         {
-            byte[] firmware = new byte[3 * 128];
-            new Random(3).NextBytes(firmware);
+            byte[] firmware = new byte[3 * 128 + 50];
+            new Random(seed).NextBytes(firmware);
             return firmware;
+        }
+
+        static string Records(byte[] firmware)
+        {
+            return BitConverter.ToString(firmware).Replace("-", "") + new string('F', 2 * 78);
         }
 
         /// <summary>From "Firmware Updating Complete" until the module is found again.</summary>
@@ -92,7 +98,7 @@ namespace PCSetup.Tests
         public void FirmwareUpdateSendsTheChosenFile()
         {
             server.Start();
-            byte[] firmware = Firmware();
+            byte[] firmware = Firmware(3);
             string file = server.Add("update.bin", firmware);
             ProgramRun.Run(run =>
             {
@@ -102,20 +108,54 @@ namespace PCSetup.Tests
                 Flashed(run);
                 run.WaitText("lblInfo", Found, 30);
             });
-            Assert.AreEqual(BitConverter.ToString(firmware).Replace("-", ""), module.Kept("firmware", 5));
+            Assert.AreEqual(Records(firmware), module.Kept("firmware", 5));
+        }
+
+        static void GivesTheButtonsBack(ProgramRun run, string file, string info)
+        {
+            run.Click("btnFirwareUpdate");
+            run.ChooseFile(file);
+            run.WaitText("lblInfo", info, 30);
+            run.WaitFor(() => run.Get<Button>("btnFirwareUpdate").Enabled && run.Get<Button>("btnReDetect").Enabled ? "" : null, 10, "the buttons");
+        }
+
+        /// <summary>A file held by another program, and one larger than the module's flash.</summary>
+        public static void FailedUpdatesGiveTheButtonsBack(ProgramRun run, UpdateServer server, string extension, byte[] tooLarge)
+        {
+            string file = server.Add("update" + extension, new byte[128]);
+            using (new FileStream(file, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+                GivesTheButtonsBack(run, file, "Sharing violation");
+            GivesTheButtonsBack(run, server.Add("large" + extension, tooLarge), "Boot Load error");
         }
 
         [Test]
-        public void NewerFirmwareIsDownloadedDecryptedAndFlashed()
+        public void FailedFirmwareUpdatesGiveTheButtonsBack()
         {
-            byte[] firmware = Firmware();
+            server.Start();
+            ProgramRun.Run(run =>
+            {
+                run.WaitText("lblInfo", Found, 30);
+                // the stand-in's flash holds 4 KB
+                FailedUpdatesGiveTheButtonsBack(run, server, ".bin", new byte[0x1000 + 128]);
+            });
+        }
+
+        static byte[] Ebin(byte[] firmware)
+        {
             StringBuilder ebin = new StringBuilder();
             for (int i = 0; i < firmware.Length; i += 100)
             {
                 string hex = BitConverter.ToString(firmware, i, Math.Min(100, firmware.Length - i)).Replace("-", "");
                 ebin.AppendLine(ProgramRun.Encrypt(hex));
             }
-            server.Add("CASECRS/CASECRS_1.2.4.ebin", Encoding.ASCII.GetBytes(ebin.ToString()));
+            return Encoding.ASCII.GetBytes(ebin.ToString());
+        }
+
+        [Test]
+        public void NewerFirmwareIsDownloadedDecryptedAndFlashed()
+        {
+            byte[] firmware = Firmware(3);
+            server.Add("CASECRS/CASECRS_1.2.4.ebin", Ebin(firmware));
             server.Start();
             ProgramRun.Run(run =>
             {
@@ -124,7 +164,7 @@ namespace PCSetup.Tests
                 // the module still tells 1.2.3: No leaves it as it is
                 StringAssert.StartsWith("A new  firmare  version", run.Answer(DialogResult.No, 30));
             });
-            Assert.AreEqual(BitConverter.ToString(firmware).Replace("-", ""), module.Kept("firmware", 5));
+            Assert.AreEqual(Records(firmware), module.Kept("firmware", 5));
             Assert.IsEmpty(Directory.GetFiles(Path.Combine(ProgramRun.Bin, "Firmare"), "CASECRS*"));
         }
     }

@@ -134,6 +134,20 @@ namespace PCSetup.Tests
         }
 
         [Test]
+        public void FailedFirmwareUpdatesGiveTheButtonsBack()
+        {
+            ServeTable();
+            server.Start();
+            ProgramRun.Run(run =>
+            {
+                run.WaitText("lblInfo", CustomerTests.Found, 60);
+                // one record a byte larger than the stand-in's 4 KB flash
+                string tooLarge = "1001" + new string('0', 2 * 0x1001);
+                CustomerTests.FailedUpdatesGiveTheButtonsBack(run, server, ".enc", System.Text.Encoding.ASCII.GetBytes(tooLarge));
+            });
+        }
+
+        [Test]
         public void NewerFirmwareIsDownloadedAndFlashed()
         {
             server.Add("PTM100/PTM100_1_0_1_101.enc", System.Text.Encoding.ASCII.GetBytes(Records));
