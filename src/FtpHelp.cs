@@ -88,7 +88,7 @@ namespace PCSetup
                     if ((s[i].Replace(".", "") != ""))
                     {
                         string temp = s[i].Replace("PCSetup", "").Replace(".zip", "");
-                        if (temp.CompareTo(AppVersion) > 0)
+                        if (CompareVersion(temp, AppVersion) > 0)
                         {
                             //文件全称
                             string FullPath = FilePath + s[i];
@@ -127,12 +127,26 @@ namespace PCSetup
                 if (s[i] != "." && s[i] != "..")
                 {
                     string str = s[i];
-                    if (str.CompareTo(temp) > 0) temp = str;
+                    if (CompareVersion(str, temp) > 0) temp = str;
                 }
                 i++;
             }
-            if (temp.CompareTo(Version) > 0) return temp;
+            if (CompareVersion(temp, Version) > 0) return temp;
             else return "NA";
+        }
+        /// <summary>
+        /// 比较两个版本名，其中的数字按数值比较（1.10 比 1.9 新）
+        /// </summary>
+        private static int CompareVersion(string a, string b)
+        {
+            string[] x = System.Text.RegularExpressions.Regex.Split(a, "([0-9]+)");
+            string[] y = System.Text.RegularExpressions.Regex.Split(b, "([0-9]+)");
+            for (int i = 0; i < x.Length && i < y.Length; i++)
+            {
+                int r = i % 2 == 1 ? decimal.Parse(x[i]).CompareTo(decimal.Parse(y[i])) : x[i].CompareTo(y[i]);
+                if (r != 0) return r;
+            }
+            return x.Length.CompareTo(y.Length);
         }
         #endregion
         #region FTP底层操作

@@ -155,7 +155,9 @@ namespace PCSetup.Tests
         public void NewerFirmwareIsDownloadedDecryptedAndFlashed()
         {
             byte[] firmware = Firmware(3);
-            server.Add("CASECRS/CASECRS_1.2.4.ebin", Ebin(firmware));
+            // 1.10.0 is the newest: its numbers count, not its text
+            server.Add("CASECRS/CASECRS_1.9.0.ebin", Ebin(Firmware(4)));
+            server.Add("CASECRS/CASECRS_1.10.0.ebin", Ebin(firmware));
             server.Start();
             ProgramRun.Run(run =>
             {

@@ -1,5 +1,6 @@
 using System.Drawing;
 using System.IO;
+using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using NUnit.Framework;
@@ -49,6 +50,25 @@ namespace PCSetup.Tests
                 Assert.AreEqual("Computer is not connected to the network may not be up to date", run.Answer(DialogResult.OK, 10));
                 run.WaitText("lblInfo", NoModule, 30);
             });
+        }
+
+        static void DownLoadStep(string path, long current, long length)
+        {
+        }
+
+        [Test]
+        public void AppVersionsCompareByTheirNumbers()
+        {
+            // the label's version once it has grown a digit: 1.0.0.10 is newer, though it sorts first as text
+            server.Add("APPLICATION/PCSetup1.0.0.10.zip", new byte[100]);
+            server.Start();
+            System.Type type = typeof(frmPcSetup).Assembly.GetType("PCSetup.FtpHelp");
+            object ftp = System.Activator.CreateInstance(type);
+            type.GetField("ftpServerIP").SetValue(ftp, "127.0.0.1");
+            EventInfo step = type.GetEvent("DownLoadStep");
+            step.AddEventHandler(ftp, System.Delegate.CreateDelegate(step.EventHandlerType, typeof(StartTests).GetMethod("DownLoadStep", BindingFlags.NonPublic | BindingFlags.Static)));
+            Assert.IsTrue((bool)type.GetMethod("CheckApp").Invoke(ftp, new object[] { server.Root + "/", "1.0.0.9" }));
+            Assert.IsTrue(File.Exists(Path.Combine(server.Root, "PCSetup1.0.0.10.zip")));
         }
 
         [DllImport("libc")] static extern int dup(int fd);
