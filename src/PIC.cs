@@ -536,7 +536,7 @@ namespace PCSetup
                 byte[] Packet = CRC.GetbyteArryFromHexString(ReceiveString);
                 if (Packet.Length < 12)
                 {
-                    RaiseInfoEvent("get version error");
+                    throw new Exception("get version error");
                 }
                 string ChipVersion = string.Format("{0}.{1}", Packet[2], Packet[3]);
                 int DevicePageSize = Packet[7] * 256 + Packet[6];
@@ -645,7 +645,7 @@ namespace PCSetup
                     {
 
                         sb.Append(this.PadCommand(24) + " ");
-                        if (HexAddress / 32 - 1 == 106)
+                        if (HexAddress / 32 - 1 == 106 && System.Diagnostics.Debugger.IsAttached)
                         {
                             System.Diagnostics.Debugger.Break();
                         }
@@ -664,7 +664,7 @@ namespace PCSetup
                     {
                         sb.Append(this.PadCommand(16) + " ");
 
-                        if (HexAddress / 32 - 1 == 106)
+                        if (HexAddress / 32 - 1 == 106 && System.Diagnostics.Debugger.IsAttached)
                         {
                             System.Diagnostics.Debugger.Break();
                         }
@@ -684,7 +684,7 @@ namespace PCSetup
                         else
                         {
                             sb.Append(this.PadCommand(8));
-                            if (HexAddress / 32 - 1 == 106)
+                            if (HexAddress / 32 - 1 == 106 && System.Diagnostics.Debugger.IsAttached)
                             {
                                 System.Diagnostics.Debugger.Break();
                             }
@@ -717,6 +717,7 @@ namespace PCSetup
                 RaiseInfoEvent("write flash successful,and will check crc.");
 
                 ClearComBuffer();
+                flowtype = BurnType.HandShake;
                 ReceiveString = SendCommand(CRC.GetbyteArryFromHexString("0F"), 0, 1, "0F");
                 if (ReceiveString.IndexOf("0F") == -1)
                 {
@@ -781,7 +782,7 @@ namespace PCSetup
         private void BuildWriteFlash(StringBuilder sb, string ChipVersion)
         {
             byte[] str = CRC.GetbyteArryFromHexString(sb.ToString());
-            if (double.Parse(ChipVersion) >= 1.6)
+            if (new Version(ChipVersion) >= new Version(1, 6))
             {
 
                 for (int n = 6; n < str.Length; n++)

@@ -6,13 +6,13 @@
 # "nosale clear", "firmware HEX".
 #
 #   /usr/bin/python3 stubs/module.py customer|garvato|pic [MODULE [VERSION]]
-#   /usr/bin/python3 stubs/module.py pic MODULE VERSION set|clear
+#   /usr/bin/python3 stubs/module.py pic MODULE VERSION set|clear [CHIP]
 #
 # VERSION is MAJOR.MINOR.PATCH for customer, A_B_PCSETUPVER_FW otherwise; a
-# PIC module's No Sale starts set unless the last argument says clear. The
-# firmware printed is the flash from word 20h for a PIC module. A customer or
-# Garvato module's flash holds FLASH bytes: a record past it is not
-# acknowledged.
+# PIC module's No Sale starts set unless that argument says clear, and its
+# chip is version 1.6 unless CHIP says another. The firmware printed is the
+# flash from word 20h for a PIC module. A customer or Garvato module's flash
+# holds FLASH bytes: a record past it is not acknowledged.
 import os
 import select
 import sys
@@ -159,13 +159,13 @@ class Pic(Module):
     starts the bootloader, whose packets follow a 0F (STX) up to an unescaped
     04, 05 escaping 04, 05 and 0F, and end in the CRC of the rest."""
 
-    CHIP = (1, 6)
     WORDS = 0x400
     DEVICE_ID = 0x200
 
-    def __init__(self, name="PROPLME", version="1_0_1_100", nosale="set"):
+    def __init__(self, name="PROPLME", version="1_0_1_100", nosale="set", chip="1.6"):
         Module.__init__(self, name, version)
         self.nosale = nosale == "set"
+        self.chip = tuple(int(v) for v in chip.split("."))
         self.flash = [0x3FFF] * self.WORDS
         self.packet = None
         self.escaped = self.dirty = False
@@ -225,7 +225,7 @@ class Pic(Module):
         cmd = body[0]
         if cmd == 0x00:
             words, ident = self.WORDS, self.DEVICE_ID
-            return self.frame(0, bytes([self.CHIP[0], self.CHIP[1], 0, 0, words & 0xFF, words >> 8, 0, 0, ident & 0xFF, ident >> 8]))
+            return self.frame(0, bytes([self.chip[0], self.chip[1], 0, 0, words & 0xFF, words >> 8, 0, 0, ident & 0xFF, ident >> 8]))
         if cmd == 0x03:
             address = int.from_bytes(body[1:5], "little")
             for row in range(body[5]):
@@ -236,7 +236,7 @@ class Pic(Module):
         if cmd == 0x04:
             address = body[1] | body[2] << 8
             data = body[6:70]
-            if self.CHIP >= (1, 6):
+            if self.chip >= (1, 6):
                 data = bytes(b ^ 0x39 for b in data)
             self.flash[address:address + 32] = [data[i] | data[i + 1] << 8 for i in range(0, 64, 2)]
             self.dirty = True

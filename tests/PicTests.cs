@@ -100,6 +100,9 @@ namespace PCSetup.Tests
         [Test]
         public void NewerFirmwareIsDownloadedAndFlashed()
         {
+            // a chip of version 1.10, later than 1.6, takes its code scrambled
+            module.Dispose();
+            module = new ModuleStub("pic PROPLME 1_0_1_100 set 1.10");
             server.Add("PROPLME/PROPLME_1_0_1_101.enc", Encoding.ASCII.GetBytes(ProgramRun.Encrypt(IntelHex())));
             server.Start();
             ProgramRun.Run(run =>
