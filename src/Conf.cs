@@ -114,7 +114,7 @@ namespace PCSetup
             int Result = 0;
             for (int i = 0; i < this.Items.Count; i++)
             {
-                if (Result == 0)
+                if (i == 0)
                     Result = Convert.ToInt32("0x" + this.Items[i].Tag, 16);
                 else
                     Result &= Convert.ToInt32("0x" + this.Items[i].Tag, 16);
