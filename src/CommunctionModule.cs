@@ -152,7 +152,8 @@ namespace PCSetup
                             Module = "";
                             PCSetupVerion = "";
                             FirmwareVersion = "";
-                            return "NA";
+                            k++;
+                            continue;
                         }
                         sPortname = Com.PortName;
                         Portname = Com.PortName;
@@ -481,7 +482,7 @@ namespace PCSetup
                 Com.DiscardInBuffer();
                 Com.DiscardOutBuffer();
                 Com.Write(SendBuffer, SendIndex, SendCount);
-                for (int i = 0; i < (ms / 200); i++)
+                for (int i = 0; i < (ms / 100); i++)
                 {
                     Thread.Sleep(100);
                     if (Com.BytesToRead > 0)

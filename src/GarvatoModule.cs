@@ -201,6 +201,7 @@ namespace PCSetup
                                 break;
                             }                           
                         }
+                        IsSucess = false;
                         Thread.Sleep(200);
                     }
                     if (!IsSucess)
@@ -262,6 +263,7 @@ namespace PCSetup
                                 break;
                             }     
                         }
+                        IsSucess = false;
                         Thread.Sleep(200);
                     }
                     if (!IsSucess)

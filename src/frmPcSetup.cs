@@ -1020,11 +1020,16 @@ namespace PCSetup
                 {
                     MessageBox.Show("Module feature set Ok");
                 }
+                else
+                {
+                    Action_Enable();
+                }
             }
             catch (Exception ee)
             {
                 this.lblInfo.Text = "Accept Error:[" + ee.Message + "]";
                 this.lblInfo.Refresh();
+                Action_Enable();
             }
         }
         private void Form1_Load(object sender, EventArgs e)
@@ -1136,13 +1141,15 @@ namespace PCSetup
 
         private string Decrypt(string FileName)
         {
+            System.IO.FileStream dfs = null;
+            System.IO.StreamReader sr = null;
             try
             {
                 string fileName = FileName;
                 string dFileName = FileName.Replace(".ebin", ".bin");
                 if (System.IO.File.Exists(dFileName)) System.IO.File.Delete(dFileName);
-                System.IO.FileStream dfs = new System.IO.FileStream(dFileName, System.IO.FileMode.CreateNew);
-                System.IO.StreamReader sr = new System.IO.StreamReader(fileName);
+                dfs = new System.IO.FileStream(dFileName, System.IO.FileMode.CreateNew);
+                sr = new System.IO.StreamReader(fileName);
 
                 string s = sr.ReadLine();
                 int len = s.Length;
@@ -1171,6 +1178,8 @@ namespace PCSetup
             }
             catch (Exception e)
             {
+                if (dfs != null) dfs.Close();
+                if (sr != null) sr.Close();
                 this.lblInfo.Text = "Decrypt File Error:" + e.Message;
                 this.lblInfo.Refresh();
                 return "NA";
@@ -1279,6 +1288,7 @@ namespace PCSetup
                     string file = Application.StartupPath + "\\Image\\" + this.cm.Module + ".png";
                     if (System.IO.File.Exists(file))
                     {
+                        if (pibModule.Image != null) pibModule.Image.Dispose();
                         pibModule.Image = System.Drawing.Image.FromFile(file);
                     }
                     this.Text = cm.Module;
@@ -1414,6 +1424,7 @@ namespace PCSetup
                             string file = Application.StartupPath + "\\Image\\" + this.cm.Module + ".png";
                             if (System.IO.File.Exists(file))
                             {
+                                if (pibModule.Image != null) pibModule.Image.Dispose();
                                 pibModule.Image = System.Drawing.Image.FromFile(file);
                                 
                             }
@@ -1648,6 +1659,7 @@ namespace PCSetup
             }
             catch (Exception ex)
             {
+                this.FirmareFileName = "";
                 this.lblInfo.Text = "FirwareUpdate:Error:[" + ex.Message + "]";
                 this.lblInfo.Refresh();
             }
