@@ -111,11 +111,12 @@ namespace PCSetup.Tests
             Assert.AreEqual(Records(firmware), module.Kept("firmware", 5));
         }
 
-        static void GivesTheButtonsBack(ProgramRun run, string file, string info)
+        /// <summary>Updates from the file and waits for the error shown and the buttons given back.</summary>
+        public static void GivesTheButtonsBack(ProgramRun run, string file, string info)
         {
             run.Click("btnFirwareUpdate");
             run.ChooseFile(file);
-            run.WaitText("lblInfo", info, 30);
+            run.WaitText("lblInfo", info, 20);
             run.WaitFor(() => run.Get<Button>("btnFirwareUpdate").Enabled && run.Get<Button>("btnReDetect").Enabled ? "" : null, 10, "the buttons");
         }
 

@@ -86,10 +86,7 @@ namespace PCSetup.Tests
             {
                 run.WaitText("lblInfo", Status, 60);
                 // a file that is not AES text: the error path gives the buttons back
-                run.Click("btnFirwareUpdate");
-                run.ChooseFile(plain);
-                run.WaitText("lblInfo", "Base-64", 20);
-                run.WaitFor(() => run.Get<Button>("btnFirwareUpdate").Enabled && run.Get<Button>("btnReDetect").Enabled ? "" : null, 10, "the buttons");
+                CustomerTests.GivesTheButtonsBack(run, plain, "Base-64");
                 run.Click("btnFirwareUpdate");
                 run.ChooseFile(file);
                 Flashed(run);
