@@ -29,11 +29,11 @@ namespace PCSetup
                 System.IO.StreamReader Reader=new System.IO.StreamReader(FileName.ToString(),true);
                 HexFile=Reader.ReadToEnd();
                 Reader.Close();
-                string TempHHHHHHHHHH = "";
-                string Temp333333333333333333 = "";
+                string HandshakeReply55 = "";
+                string HandshakeReply33 = "";
                 this.isStopBootLoad = false;
-                TempHHHHHHHHHH = TempHHHHHHHHHH.PadLeft(10, '5');
-                Temp333333333333333333 = Temp333333333333333333.PadLeft(10, '3');
+                HandshakeReply55 = HandshakeReply55.PadLeft(10, '5');
+                HandshakeReply33 = HandshakeReply33.PadLeft(10, '3');
                 #region 握手
                 byte[] TempByte = new byte[51];
                 for (int i = 0; i < TempByte.Length; i++)
@@ -62,7 +62,7 @@ namespace PCSetup
                     this.Com.DtrEnable = false;
                     this.Com.DtrEnable = true;
                     Temp = this.RecALl(TempByte);
-                        if (Temp.IndexOf(TempHHHHHHHHHH) >= 0 || Temp.IndexOf(Temp333333333333333333) >= 0)
+                        if (Temp.IndexOf(HandshakeReply55) >= 0 || Temp.IndexOf(HandshakeReply33) >= 0)
                         {
                             this.RaiseResponseEvent("", null, 0, 0);
                             break;
