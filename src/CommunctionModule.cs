@@ -329,9 +329,9 @@ namespace PCSetup
                 Thread.Sleep(500);
 
                 byte[] SendBuffer = new byte[4];
-                SendBuffer[0] = (byte)0x09;
-                SendBuffer[1] = (byte)0x03;
-                SendBuffer[2] = (byte)0x81;
+                SendBuffer[0] = 0x09;
+                SendBuffer[1] = 0x03;
+                SendBuffer[2] = 0x81;
                 SendBuffer[3] = CheckSum(SendBuffer, 0, 3);
                 byte[] receBuffer = new byte[128];
                 bool rOK = SendData(SendBuffer, 0, 4, ref receBuffer, 16, 100);
@@ -615,9 +615,9 @@ namespace PCSetup
                 Thread.Sleep(500);
                 if (!Com.IsOpen) Com.Open();
                 SendBuffer = new byte[4];
-                SendBuffer[0] = (byte)0x09;
-                SendBuffer[1] = (byte)0x03;
-                SendBuffer[2] = (byte)0x82;
+                SendBuffer[0] = 0x09;
+                SendBuffer[1] = 0x03;
+                SendBuffer[2] = 0x82;
                 SendBuffer[3] = CheckSum(SendBuffer, 0, 3);
                 rOK = SendData(SendBuffer, 0, 4, ref receBuffer, 25, 5000);
                 if (!rOK)
@@ -651,9 +651,9 @@ namespace PCSetup
             RaiseResponseEvent("READDEVICE", null, -1, -2);
             if (!Com.IsOpen) Com.Open();
             byte[] SendBuffer = new byte[4];
-            SendBuffer[0] = (byte)0x09;
-            SendBuffer[1] = (byte)0x03;
-            SendBuffer[2] = (byte)0x82;
+            SendBuffer[0] = 0x09;
+            SendBuffer[1] = 0x03;
+            SendBuffer[2] = 0x82;
             SendBuffer[3] = CheckSum(SendBuffer, 0, 3);
             byte[] receBuffer = new byte[128];
             bool rOK = SendData(SendBuffer, 0, 4, ref receBuffer, 25, 3000);
@@ -701,10 +701,10 @@ namespace PCSetup
                 RaiseInfoEvent("Init Communction rom flash initiation request...");
                 if (!Com.IsOpen) Com.Open();
                 byte[] sendBuffer = new byte[5];
-                sendBuffer[0] = (byte)0x09;
-                sendBuffer[1] = (byte)0x04;
-                sendBuffer[2] = (byte)0x8C;
-                sendBuffer[3] = (byte)0x55;
+                sendBuffer[0] = 0x09;
+                sendBuffer[1] = 0x04;
+                sendBuffer[2] = 0x8C;
+                sendBuffer[3] = 0x55;
                 sendBuffer[4] = CheckSum(sendBuffer, 0, 4);
                 byte[] receBuffer = new byte[128];
                 bool rOK = SendData(sendBuffer, 0, 5, ref receBuffer, 4, 300);
@@ -723,9 +723,9 @@ namespace PCSetup
                     RaiseInfoEvent("Do not interrupt the connection during Module programming...");
 
                     temp = ConvertHexStringToByteArray(buffer[i]);
-                    sendBuffer[0] = (byte)0x09;
-                    sendBuffer[1] = (byte)0x83;
-                    sendBuffer[2] = (byte)0x3A;
+                    sendBuffer[0] = 0x09;
+                    sendBuffer[1] = 0x83;
+                    sendBuffer[2] = 0x3A;
                     for (int j = 0; j < 128; j++)
                     {
                         sendBuffer[3 + j] = j < temp.Length ? temp[j] : (byte)0xFF;
