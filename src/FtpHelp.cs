@@ -162,8 +162,7 @@ namespace PCSetup
                 string Method = WebRequestMethods.Ftp.ListDirectory;
                 FtpStatusCode Code = FtpStatusCode.OpeningData;
                 FtpWebResponse response = CallFtp(Method);
-                string[] s = ReadByLine(response, Code, out isOK);
-                return s;
+                return ReadByLine(response, Code, out isOK);
             }
             catch
             {
@@ -228,8 +227,7 @@ namespace PCSetup
             request.Credentials = new NetworkCredential(ftpUserName, FtpPassword);
             request.KeepAlive = false;
             request.Method = method;
-            FtpWebResponse response = (FtpWebResponse)request.GetResponse();
-            return response;
+            return (FtpWebResponse)request.GetResponse();
         }
         public string[] ReadByLine(FtpWebResponse response, FtpStatusCode statusCode, out bool isOk)
         {

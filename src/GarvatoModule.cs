@@ -284,9 +284,7 @@ namespace PCSetup
         /// <returns></returns>
         public bool Check_PCSETUPConfig(string FileName)
         {
-            bool RetVal = false;
-            RetVal = System.IO.File.Exists(FileName);
-            return RetVal;
+            return System.IO.File.Exists(FileName);
         }
     }
 }

@@ -357,12 +357,10 @@ namespace PCSetup
                 sr.Close();
                 foreach (KeyValuePair<string, string> p in draw)
                 {
-                   
-                    KeyValuePair<string, string> s2t = p;
                     string[] keyS = null;
-                    if (s2t.Key.StartsWith("R1"))
+                    if (p.Key.StartsWith("R1"))
                     {
-                        keyS = s2t.Key.Split("-".ToCharArray());
+                        keyS = p.Key.Split("-".ToCharArray());
                         if (keyS.Length == 3)
                         {
                             Bank bank = Bank.GetBank(keyS[1].Trim());
@@ -377,14 +375,14 @@ namespace PCSetup
                             {
                                 item = new Item();
                                 item.Name = keyS[2];
-                                item.Feature = s2t.Value.Trim();
+                                item.Feature = p.Value.Trim();
                                 bank.Items.Add(item);
                             }
                         }
                     }
-                    if (s2t.Key.StartsWith("B") && s2t.Value != "00")
+                    if (p.Key.StartsWith("B") && p.Value != "00")
                     {
-                        keyS = s2t.Key.Split("-".ToCharArray());
+                        keyS = p.Key.Split("-".ToCharArray());
                         if (keyS.Length == 3)
                         {
                             Bank bank = Bank.GetBank(keyS[0]);
@@ -404,7 +402,7 @@ namespace PCSetup
                             }
                             if (keyS[2] == "00")
                             {
-                                item.Text = s2t.Value;
+                                item.Text = p.Value;
                             }
                             else
                             {
@@ -413,22 +411,22 @@ namespace PCSetup
                                 {
                                     si = new SelectItem();
                                     si.Name = keyS[2];
-                                    if (s2t.Value == "NA")
+                                    if (p.Value == "NA")
                                     {
                                         si.Text = "N/A";
                                     }
                                     else
                                     {
-                                        si.Text = s2t.Value;
+                                        si.Text = p.Value;
                                     }
                                     item.SelectItems.Add(si);
                                 }
                             }                            
                         }
                     }
-                    if (s2t.Key.StartsWith("&R1"))
+                    if (p.Key.StartsWith("&R1"))
                     {
-                        keyS = s2t.Key.Replace("&R1", "").Split("-".ToCharArray());
+                        keyS = p.Key.Replace("&R1", "").Split("-".ToCharArray());
                         if (keyS.Length == 2)
                         {
                             Bank bank = Bank.GetBank(keyS[0]);
@@ -445,18 +443,16 @@ namespace PCSetup
                                 item.Name = keyS[1];
                                 bank.Items.Add(item);
                             }
-                            item.Tag = s2t.Value.Trim();
+                            item.Tag = p.Value.Trim();
                         }
                     }
                 }
                 foreach (KeyValuePair<string, string> p in draw)
                 {
-                    
-                    KeyValuePair<string, string> s2t = p;
                     string[] keyS = null;
-                    if (s2t.Key.StartsWith("|R1"))
+                    if (p.Key.StartsWith("|R1"))
                     {
-                        keyS = s2t.Key.Replace("|R1", "").Split("-".ToCharArray());
+                        keyS = p.Key.Replace("|R1", "").Split("-".ToCharArray());
                         if (keyS.Length == 2)
                         {
                             Bank bank = Bank.GetBank(keyS[0]);
@@ -473,11 +469,11 @@ namespace PCSetup
                                 item.Name = keyS[1];
                                 bank.Items.Add(item);
                             }
-                            if (item.SelectItems.Count == s2t.Value.Length / 2)
+                            if (item.SelectItems.Count == p.Value.Length / 2)
                             {
                                 for (int i = 0; i < item.SelectItems.Count; i++)
                                 {
-                                    item.SelectItems[i].Tag = s2t.Value.Substring(i*2,2).Trim();
+                                    item.SelectItems[i].Tag = p.Value.Substring(i*2,2).Trim();
                                 }
                             }
                         }
@@ -619,8 +615,7 @@ namespace PCSetup
                 Bank.Banks.Clear();
                 foreach (KeyValuePair<string, string> p in draw)
                 {
-                    string[] keyS = null;
-                    keyS = p.Key.Split("-".ToCharArray());
+                    string[] keyS = p.Key.Split("-".ToCharArray());
                     if (keyS.Length == 3)
                     {
                         Bank bank = Bank.GetBank(keyS[0].Trim());
@@ -1112,14 +1107,13 @@ namespace PCSetup
                         this.lblInfo.Refresh();
                         this.pb1.Value = 0;
                         this.pb1.Refresh();
-                        string pathName = FilePath;
                         string newFile = System.Windows.Forms.Application.StartupPath + "\\PCSetup.zip";
                         if (File.Exists(newFile))
                         {
                             File.Delete(newFile);
                         }
                         System.Threading.Thread.Sleep(2000);
-                        File.Move(pathName, newFile);
+                        File.Move(FilePath, newFile);
                         System.Diagnostics.Process.Start(System.Windows.Forms.Application.StartupPath + "\\AutoUpdate-GalneTor");                      
                         return;
                     }
@@ -1145,11 +1139,10 @@ namespace PCSetup
             System.IO.StreamReader sr = null;
             try
             {
-                string fileName = FileName;
                 string dFileName = FileName.Replace(".ebin", ".bin");
                 if (System.IO.File.Exists(dFileName)) System.IO.File.Delete(dFileName);
                 dfs = new System.IO.FileStream(dFileName, System.IO.FileMode.CreateNew);
-                sr = new System.IO.StreamReader(fileName);
+                sr = new System.IO.StreamReader(FileName);
 
                 string s = sr.ReadLine();
                 int len = s.Length;
